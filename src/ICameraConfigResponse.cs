@@ -1,0 +1,6 @@
+namespace TransferAgentService {
+    public interface ICameraConfigResponse {
+        string uri { get; }
+
+    }
+}

@@ -1,0 +1,5 @@
+namespace TransferAgentService {
+    public interface IClientVersionProvider {
+       string GetVersionName();
+    }
+}

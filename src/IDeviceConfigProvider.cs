@@ -1,0 +1,5 @@
+namespace TransferAgentService {
+    interface IDeviceConfigProvider {
+        IDeviceConfig Get(string source);
+    }
+}

@@ -1,0 +1,7 @@
+namespace TransferAgentService {
+    interface IDockProtocolEndpointConfig {
+        string clientVersion { get; }
+        string apiVersion { get; }
+
+    }
+}

@@ -1,0 +1,5 @@
+namespace TransferAgentService {
+    interface IExtraConfigProvider {
+        bool useHttps();
+    }
+}

@@ -1,0 +1,5 @@
+namespace TransferAgentService {
+    interface IResourceLoader {
+        string[] LoadResourcesEndingWith(string ending);
+    }
+}

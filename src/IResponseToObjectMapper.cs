@@ -1,0 +1,7 @@
+using System.Threading.Tasks;
+
+namespace TransferAgentService {
+    interface IResponseToObjectMapper {
+        Task<T> GetObjectFromResponse<T>(System.Net.Http.HttpResponseMessage response);
+    }
+}

@@ -1,0 +1,8 @@
+namespace TransferAgentService.Network
+{
+    public interface INetworkInterfaceFactory
+    {
+        INetworkInterface GetNetworkInterface(UsbCameraInfo cameraInfo);
+
+    }
+}

@@ -1,0 +1,6 @@
+namespace TransferAgentService.Network {
+    public interface INetworkInterfaceMonitor {
+        void Start();
+        void Stop();
+    }
+}

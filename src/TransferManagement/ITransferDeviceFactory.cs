@@ -1,0 +1,5 @@
+namespace TransferAgentService.TransferManagement {
+    public interface ITransferDeviceFactory {
+        TransferDevice Get(UsbCameraInfo info);
+    }
+}

@@ -1,0 +1,5 @@
+namespace TransferAgentService.Windows.Management {
+    public interface IEventArrivedArgs {
+        IManagementBaseObject Instance { get; }
+    }
+}

@@ -1,0 +1,5 @@
+namespace TransferAgentService.Windows.Network {
+    public interface IManagementObjectMatcher {
+        IManagementObject GetMatchingObject(string paramName, string paramValue);
+    }
+}
