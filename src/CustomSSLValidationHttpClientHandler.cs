@@ -10,7 +10,7 @@ namespace TransferAgentService
         public CustomSSLValidationHttpClientHandler(ITrustedRootCertProvider trustedRootCertProvider)
         {
             // A certificate that passes normal validation is accepted as is. Otherwise the chain
-            // is rebuilt trusting only the bundled roots.
+            // is rebuilt with the bundled roots, and accepted only if it ends at one of them.
             this.ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) =>
             {
                 if (sslPolicyErrors.Equals(System.Net.Security.SslPolicyErrors.None))
@@ -19,23 +19,26 @@ namespace TransferAgentService
                 }
                 var trustedRootCerts = trustedRootCertProvider.GetTrustedRootCerts();
                 X509Chain customChain = new X509Chain();
-                foreach (var rootCert in trustedRootCerts)
-                {
-                    customChain.ChainPolicy.CustomTrustStore.Add(rootCert);
-                }
+                // net48 has no custom trust store: the bundled roots are offered as extra
+                // certificates and an untrusted root is allowed, so the root is checked below.
+                customChain.ChainPolicy.ExtraStore.AddRange(trustedRootCerts);
 
                 // No revocation lookup is made, so building the chain does not depend on reaching
                 // CRL or OCSP servers.
                 customChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                customChain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                customChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
 
                 if (customChain.Build(new X509Certificate2(cert)))
                 {
-                    // Only the first status entry is inspected; an empty status list counts as
-                    // success.
-                    if (customChain.ChainStatus.Length == 0 || customChain.ChainStatus[0].Status.Equals(X509ChainStatusFlags.NoError))
+                    // The chain also builds for any self-signed certificate, so its last element
+                    // must be one of the bundled roots.
+                    var root = customChain.ChainElements[customChain.ChainElements.Count - 1].Certificate;
+                    foreach (var rootCert in trustedRootCerts)
                     {
-                        return true;
+                        if (rootCert.Thumbprint == root.Thumbprint)
+                        {
+                            return true;
+                        }
                     }
                 }
                 return false;

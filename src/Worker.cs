@@ -48,9 +48,9 @@ namespace TransferAgentService
         {
             _logger.LogInformation($"ServiceState changed: {serviceState}");
 
-            // Any state other than Stopping restarts the monitors, so repeated non-stopping
+            // Any state other than Inactive restarts the monitors, so repeated non-inactive
             // updates call Start again without a Stop in between.
-            if (serviceState.Value == ServiceStateValue.Stopping)
+            if (serviceState.Value == ServiceStateEnum.Inactive)
             {
                 InitiateStop();
                 // After a stop the display is cleared to an empty name and DeviceState.None.
@@ -108,7 +108,7 @@ namespace TransferAgentService
             // have somewhere to go.
             this.StatusReporter.Start(cancellationToken);
             InitiateStart();
-            return Task.CompletedTask;
+            return base.StartAsync(cancellationToken);
         }
 
         private void InitiateStart()
@@ -121,7 +121,7 @@ namespace TransferAgentService
         {
             _logger.LogInformation("Stopping V300 USB Service");
             InitiateStop();
-            // The hidden form is stopped only on host shutdown, not on a Stopping service state,
+            // The hidden form is stopped only on host shutdown, not on an Inactive service state,
             // because it must outlive service-state toggles.
             HiddenForm.Stop();
             _logger.LogInformation("Stop finished");

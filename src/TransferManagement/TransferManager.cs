@@ -304,7 +304,7 @@ namespace TransferAgentService.TransferManagement
                 catch (Exception exception)
                 {
                     Logger.LogError("Failed to establish tunnel: " + exception.GetType() + " - " + exception.Message);
-                    PublishUpdate(exception is DeviceConfigException ? DeviceState.ConfigReadFailure : DeviceState.TunnelFailure);
+                    PublishUpdate(exception is DeviceConfigException ? DeviceState.NotConfigured : DeviceState.ConnectionIssue);
                     CeaseConnections();
                     networkInterface.Reset();
                     return false;

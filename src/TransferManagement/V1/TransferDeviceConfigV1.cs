@@ -1,10 +1,23 @@
+using Microsoft.Extensions.Configuration;
+
 namespace TransferAgentService.TransferManagement.V1
 {
+    /// <summary>
+    /// LocalIP and DeviceIp come from the host's configuration (appsettings, command line,
+    /// environment); without a setting they keep the camera's usual addresses.
+    /// </summary>
     public class TransferDeviceConfigV1 : ITransferDeviceConfig
     {
-        public string LocalIP => "192.168.99.1";
+        private readonly IConfiguration configuration;
 
-        public string DeviceIp => "192.168.99.2";
+        public TransferDeviceConfigV1(IConfiguration configuration)
+        {
+            this.configuration = configuration;
+        }
+
+        public string LocalIP => configuration["LocalIP"] ?? "192.168.99.1";
+
+        public string DeviceIp => configuration["DeviceIp"] ?? "192.168.99.2";
 
         public string SubnetMask => "255.255.255.0";
     }
