@@ -277,15 +277,21 @@ namespace TransferAgentService.Tests
             Wait.Until(() => (last = ReadStatus()) == expected, seconds, "status " + expected + ", last " + last);
         }
 
+        /// <summary>A UI's request connection, kept open; each line written is one request.</summary>
+        public static StreamWriter OpenRequests()
+        {
+            var pipe = new NamedPipeClientStream(".", "wgTransferAgent_RequestPipe", PipeDirection.Out);
+            pipe.Connect(5000);
+            return new StreamWriter(pipe) { AutoFlush = true };
+        }
+
         public static void Send(params string[] lines)
         {
-            using (var pipe = new NamedPipeClientStream(".", "wgTransferAgent_RequestPipe", PipeDirection.Out))
+            using (var requests = OpenRequests())
             {
-                pipe.Connect(5000);
-                var writer = new StreamWriter(pipe) { AutoFlush = true };
                 foreach (var line in lines)
                 {
-                    writer.WriteLine(line);
+                    requests.WriteLine(line);
                 }
             }
         }

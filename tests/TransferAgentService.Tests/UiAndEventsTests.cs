@@ -44,8 +44,12 @@ namespace TransferAgentService.Tests
         {
             var devices = new DeviceFile(NdisConfiguration);
             using (var service = new ServiceProcess(devices, "--LocalIP=::1", "--DeviceIp=127.0.0.1:" + Net.FreePort()))
+            using (var requests = Pipes.OpenRequests())
             {
-                Pipes.Send("{\"Value\":0}", "{\"Value\":0}", "not json", "{\"Value\":0}");
+                foreach (var line in new[] { "{\"Value\":0}", "{\"Value\":0}", "not json", "{\"Value\":0}" })
+                {
+                    requests.WriteLine(line);
+                }
                 service.WaitFor("Received message on request thread", 4);
                 Assert.Equal(1, service.Count("Failed processing received message: not json"));
                 Assert.Equal(1, service.Count("ServiceState changed"));
@@ -57,13 +61,13 @@ namespace TransferAgentService.Tests
                 Assert.Equal(0, service.Count("RNDIS device connected"));
                 Assert.Equal(0, service.Count("Detected configuration change"));
 
-                Pipes.Send("{\"Value\":1}");
+                requests.WriteLine("{\"Value\":1}");
                 service.WaitFor("Scanning for connected devices", 2);
                 service.WaitFor("RNDIS device connected");
                 // The camera has no network adapter in the file, so its activation fails.
                 Pipes.WaitForStatus("{\"Name\":\"D01234567\",\"State\":4}");
 
-                Pipes.Send("{\"Value\":0}");
+                requests.WriteLine("{\"Value\":0}");
                 Pipes.WaitForStatus(NoCamera);
             }
         }
