@@ -60,19 +60,19 @@ namespace TransferAgentService.Tests
         }
 
         [Fact]
-        public void SayHelloTriesThreeTimesOnTimeoutsAndRequestFailuresOnly()
+        public async Task SayHelloTriesThreeTimesOnTimeoutsAndRequestFailuresOnly()
         {
             var hello = new ScriptedClient(() => throw new HttpRequestException(), () => throw new TaskCanceledException(),
                 () => new HttpResponseMessage { Content = new StringContent("{\"version\":\"2.1\",\"api_version\":\"1.0\"}") });
-            Assert.Equal("2.1", Dock(hello).SendSayHello().Result.clientVersion);
+            Assert.Equal("2.1", (await Dock(hello).SendSayHello()).clientVersion);
             Assert.Equal(3, hello.Calls);
 
             var timeouts = new ScriptedClient(() => throw new TaskCanceledException(), () => throw new TaskCanceledException(), () => throw new TaskCanceledException());
-            Assert.IsType<TaskCanceledException>(Assert.Throws<AggregateException>(() => Dock(timeouts).SendSayHello().Wait()).InnerException);
+            await Assert.ThrowsAsync<TaskCanceledException>(() => Dock(timeouts).SendSayHello());
             Assert.Equal(3, timeouts.Calls);
 
             var other = new ScriptedClient(() => throw new InvalidOperationException());
-            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => Dock(other).SendSayHello().Wait()).InnerException);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Dock(other).SendSayHello());
             Assert.Equal(1, other.Calls);
         }
 
