@@ -231,10 +231,13 @@ namespace System.Management
                 return new List<(string, ManagementObject)>();
             }
             return File.ReadAllLines(path)
-                .Where(line => line.Trim().Length > 0 && !line.StartsWith("#"))
+                .Where(IsInstance)
                 .Select(line => (line, Parse(line)))
                 .ToList();
         }
+
+        /// <summary>Blank lines and comments hold no instance.</summary>
+        private static bool IsInstance(string line) => line.Trim().Length > 0 && !line.StartsWith("#");
 
         private static ManagementObject Parse(string line)
         {
@@ -263,7 +266,7 @@ namespace System.Management
             {
                 var path = FilePath;
                 var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
-                var index = lines.FindIndex(line => line.Trim().Length > 0 && !line.StartsWith("#") && Parse(line).Key == instance.Key);
+                var index = lines.FindIndex(line => IsInstance(line) && Parse(line).Key == instance.Key);
                 if (index < 0)
                 {
                     throw new InvalidOperationException("Not found: " + instance.Key);

@@ -8,13 +8,15 @@ namespace TransferAgentService.Tests
 {
     public class CameraTests
     {
-        const string NoCamera = "{\"Name\":\"\",\"State\":0}";
         const string Connected = "{\"Name\":\"D01234567\",\"State\":2}";
 
         static ServiceProcess Service(DeviceFile devices, string deviceIp, params string[] args) =>
             new ServiceProcess(devices, new[] { "--LocalIP=::1", "--DeviceIp=" + deviceIp }.Concat(args).ToArray());
 
         static string Configuration(DeviceFile devices) => devices.Lines.Single(l => l.StartsWith("Win32_NetworkAdapterConfiguration"));
+
+        static void WaitForAdapterReset(DeviceFile devices) =>
+            Wait.Until(() => Configuration(devices).EndsWith("DHCPEnabled=True"), 10, "the adapter reset");
 
         static void ConnectCamera(DeviceFile devices)
         {
@@ -48,7 +50,7 @@ namespace TransferAgentService.Tests
             {
                 devices.Write(DeviceFile.Camera());
                 Pipes.WaitForStatus("{\"Name\":\"D01234567\",\"State\":3}");
-                Wait.Until(() => Configuration(devices).EndsWith("DHCPEnabled=True"), 10, "the adapter reset");
+                WaitForAdapterReset(devices);
                 Assert.Equal(1, service.Count("Primary Domain Name is not configured!"));
                 Assert.False(Net.TunnelListens());
             }
@@ -62,7 +64,7 @@ namespace TransferAgentService.Tests
             {
                 devices.Write(DeviceFile.Camera());
                 Pipes.WaitForStatus("{\"Name\":\"D01234567\",\"State\":4}");
-                Wait.Until(() => Configuration(devices).EndsWith("DHCPEnabled=True"), 10, "the adapter reset");
+                WaitForAdapterReset(devices);
                 Assert.Equal(3, service.Count("PUT #"));
                 Assert.Equal(0, service.Count("PUT #4"));
             }
@@ -103,7 +105,7 @@ namespace TransferAgentService.Tests
             {
                 ConnectCamera(devices);
                 devices.Write();
-                Pipes.WaitForStatus(NoCamera);
+                Pipes.WaitForStatus(Pipes.NoCamera);
                 Assert.False(Net.TunnelListens());
                 // The accept loop ends: no error is logged after the listener closes.
                 Thread.Sleep(3000);
@@ -140,7 +142,7 @@ namespace TransferAgentService.Tests
             {
                 ConnectCamera(devices);
                 requests.WriteLine("{\"Value\":0}");
-                Pipes.WaitForStatus(NoCamera);
+                Pipes.WaitForStatus(Pipes.NoCamera);
                 Assert.False(Net.TunnelListens());
 
                 requests.WriteLine("{\"Value\":1}");

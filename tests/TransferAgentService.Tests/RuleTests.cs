@@ -47,11 +47,6 @@ namespace TransferAgentService.Tests
             }
         }
 
-        class TestVersion : IClientVersionProvider
-        {
-            public string GetVersionName() => "test";
-        }
-
         static DockProtocol Dock(INetworkClient client)
         {
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["DeviceIp"] = "127.0.0.1:1" }).Build();

@@ -12,7 +12,7 @@ namespace TransferAgentService.Tests
             using (var service = new ServiceProcess(new DeviceFile(), "--LocalIP=::1"))
             {
                 Assert.Equal(1, service.Count("Scanning for connected devices"));
-                Assert.Equal("{\"Name\":\"\",\"State\":0}", Pipes.ReadStatus());
+                Assert.Equal(Pipes.NoCamera, Pipes.ReadStatus());
                 Pipes.Send();
                 service.WaitFor("Service Worker", 2);
 

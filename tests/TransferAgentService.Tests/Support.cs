@@ -95,6 +95,12 @@ namespace TransferAgentService.Tests
         }
     }
 
+    /// <summary>The test host has no entry assembly under Mono, which ClientVersionProvider reads.</summary>
+    class TestVersion : IClientVersionProvider
+    {
+        public string GetVersionName() => "test";
+    }
+
     static class Wait
     {
         public static void Until(Func<bool> condition, int seconds, string what)
@@ -256,6 +262,8 @@ namespace TransferAgentService.Tests
     /// <summary>The UI's side of the two pipes.</summary>
     static class Pipes
     {
+        public const string NoCamera = "{\"Name\":\"\",\"State\":0}";
+
         public static NamedPipeClientStream OpenStatus()
         {
             var pipe = new NamedPipeClientStream(".", "wgTransferAgent_StatusPipe", PipeDirection.In);

@@ -16,7 +16,6 @@ namespace TransferAgentService.Tests
 {
     public class UiAndEventsTests
     {
-        const string NoCamera = "{\"Name\":\"\",\"State\":0}";
         const string NdisConfiguration = "Win32_NetworkAdapterConfiguration\tIndex=12\tSettingID={5B3A1C2E-7D4F-4A8B-9C0D-1E2F3A4B5C6D}\tDescription=Remote NDIS based Internet Sharing Device\tDHCPEnabled=True";
         const string OtherConfiguration = "Win32_NetworkAdapterConfiguration\tIndex=1\tSettingID={0C1D2E3F-0000-4000-8000-000000000001}\tDescription=Intel(R) Ethernet Connection\tDHCPEnabled=True";
 
@@ -29,13 +28,13 @@ namespace TransferAgentService.Tests
                 using (var second = new StreamReader(Pipes.OpenStatus()))
                 {
                     var clock = Stopwatch.StartNew();
-                    Assert.Equal(NoCamera, first.ReadLine());
-                    Assert.Equal(NoCamera, second.ReadLine());
-                    Assert.Equal(NoCamera, first.ReadLine());
-                    Assert.Equal(NoCamera, second.ReadLine());
+                    Assert.Equal(Pipes.NoCamera, first.ReadLine());
+                    Assert.Equal(Pipes.NoCamera, second.ReadLine());
+                    Assert.Equal(Pipes.NoCamera, first.ReadLine());
+                    Assert.Equal(Pipes.NoCamera, second.ReadLine());
                     Assert.InRange(clock.ElapsedMilliseconds, 400, 3000);
                 }
-                Assert.Equal(NoCamera, Pipes.ReadStatus());
+                Assert.Equal(Pipes.NoCamera, Pipes.ReadStatus());
             }
         }
 
@@ -68,7 +67,7 @@ namespace TransferAgentService.Tests
                 Pipes.WaitForStatus("{\"Name\":\"D01234567\",\"State\":4}");
 
                 requests.WriteLine("{\"Value\":0}");
-                Pipes.WaitForStatus(NoCamera);
+                Pipes.WaitForStatus(Pipes.NoCamera);
             }
         }
 
@@ -78,12 +77,6 @@ namespace TransferAgentService.Tests
             public void Subscribe(PowerModeChangedEventHandler handler) => handlers += handler;
             public void Unsubscribe(PowerModeChangedEventHandler handler) => handlers -= handler;
             public void Raise(PowerModes mode) => handlers?.Invoke(null, new PowerModeChangedEventArgs(mode));
-        }
-
-        /// <summary>The test host has no entry assembly under Mono, which ClientVersionProvider reads.</summary>
-        class TestVersion : IClientVersionProvider
-        {
-            public string GetVersionName() => "test";
         }
 
         [Fact]
