@@ -9,13 +9,18 @@ namespace TransferAgentService
     {
         public CustomSSLValidationHttpClientHandler(ITrustedRootCertProvider trustedRootCertProvider)
         {
-            // A certificate that passes normal validation is accepted as is. Otherwise the chain
-            // is rebuilt with the bundled roots, and accepted only if it ends at one of them.
+            // A certificate that passes normal validation is accepted as is. One whose only error
+            // is its chain has the chain rebuilt with the bundled roots, and is accepted only if it
+            // ends at one of them; any other error, such as a host name mismatch, is refused.
             this.ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) =>
             {
                 if (sslPolicyErrors.Equals(System.Net.Security.SslPolicyErrors.None))
                 {
                     return true;
+                }
+                if (sslPolicyErrors != System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
+                {
+                    return false;
                 }
                 var trustedRootCerts = trustedRootCertProvider.GetTrustedRootCerts();
                 X509Chain customChain = new X509Chain();

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 
@@ -56,12 +57,9 @@ namespace TransferAgentService
 			{
 				if (e.InnerException != null)
 				{
-					throw e.InnerException;
+					ExceptionDispatchInfo.Capture(e.InnerException).Throw();
 				}
-				else
-				{
-					throw;
-				}
+				throw;
 			}
 		}
 	}

@@ -65,16 +65,14 @@ namespace TransferAgentService.DeviceStatus {
         }
 
         /// <summary>
-        /// Each started task loops forever, serving one client after another; cancellation only
-        /// prevents a task that has not yet begun from running.
+        /// Each started task serves one client, and starts the next task once its client connects;
+        /// cancellation only prevents a task that has not yet begun from running.
         /// </summary>
         public void Start(CancellationToken cancellationToken) {
             // Create different pipeServer instances for each thread's connection.
             Task serverTask = new Task(() => {
-                while (true) {
-                    Logger.LogDebug($"Creating new UI status reporting thread");
-                    ServerThread(cancellationToken);
-                }
+                Logger.LogDebug($"Creating new UI status reporting thread");
+                ServerThread(cancellationToken);
             }, cancellationToken);
             serverTask.Start();
         }

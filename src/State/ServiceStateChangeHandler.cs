@@ -16,6 +16,7 @@ namespace TransferAgentService.State {
         private readonly Subscribable<RequestedServiceState> requestedStateHandler;
         private readonly IAsyncDelayer asyncDelayer;
         private ServiceStateEnum requestedServiceState = ServiceStateEnum.Active;
+        private int powerModeChanges;
 
         public ServiceStateChangeHandler(ILogger<ServiceStateChangeHandler> logger, Subscribable<PowerMode> powerModeHandler, Subscribable<RequestedServiceState> requestedStateHandler, IAsyncDelayer asyncDelayer) {
             _logger = logger;
@@ -42,14 +43,16 @@ namespace TransferAgentService.State {
         /// </summary>
         async void OnPowerModeChangedAsync(PowerMode powerMode) {
             _logger.LogInformation($"PowerMode changed: {powerMode}");
+            int powerModeChange = ++powerModeChanges;
 
             if (powerMode.Mode == PowerModeValues.Suspend)
                 PauseService();
             else {
-                // Waits 10 seconds after resume before reactivating; a suspend arriving during
-                // this wait is published first and then overridden by the later Active.
+                // Waits 10 seconds after resume before reactivating; a power change arriving during
+                // this wait cancels this reactivation.
                 await this.asyncDelayer.Delay(10000);
-                ResumeService(true);
+                if (powerModeChange == powerModeChanges)
+                    ResumeService(true);
             }
         }
 

@@ -297,6 +297,7 @@ namespace TransferAgentService.TransferManagement
                     tunnels.Add(tunnel);
 
                     bool ready = await DockProtocol.SendConnectionReady();
+                    if (!ready) throw new TunnelSetupException("The camera refused connection_ready");
                     PublishUpdate(DeviceState.Connected);
                     Logger.LogInformation($"ConnectionReady response result: {ready}");
                     return true;

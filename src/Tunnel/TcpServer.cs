@@ -39,7 +39,8 @@ namespace TransferAgentService.Tunnel
                 IPAddress.IPv6Any :
                 IPAddress.Parse(localIp);
             _server = new TcpListener(new IPEndPoint(localAddress, localPort));
-            _server.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
+            if (localAddress.AddressFamily == AddressFamily.InterNetworkV6)
+                _server.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
 
             this.tcpClientFactory = tcpClientFactory ?? new RegularTcpClientFactory();
         }

@@ -81,12 +81,13 @@ namespace TransferAgentService.Tunnel
                             ITcpTunnelEndpoint tunnel = outboundTcpClientFactory.CreateTcpTunnel(inboundClient, remoteAddress, remotePort);
                             
                             tunnel.RegisterForUpdates(OnTunnelConnectionUpdated);
-                            tunnel.Start();
+                            tunnel.RegisterForUpdates(status => { if (status.Status == ConnectionStatusValue.Closed) lock (SyncLock) inboundClients.Remove(inboundClient); });
 
                             lock (SyncLock)
                             {
                                 inboundClients.Add(inboundClient);
                             }
+                            tunnel.Start();
                         }
                         catch (SocketException e)
                         {
@@ -96,10 +97,11 @@ namespace TransferAgentService.Tunnel
                             }
                             else
                             {
-                                throw;
+                                _logger.LogError($"Exception occured {e.Message} {e.GetType()}");
+                                PostStatusUpdate(new ConnectionStatus(ConnectionStatusValue.Error));
                             }
                         }
-                        catch (InvalidOperationException)
+                        catch (InvalidOperationException e)
                         {
                             if (cancellation.Token.IsCancellationRequested)
                             {
@@ -109,7 +111,9 @@ namespace TransferAgentService.Tunnel
                             }
                             else
                             {
-                                throw;
+                                _logger.LogError($"Exception occured {e.Message} {e.GetType()}");
+                                PostStatusUpdate(new ConnectionStatus(ConnectionStatusValue.Error));
+                                break;
                             }
                         }
                         catch (Exception e)
@@ -124,11 +128,14 @@ namespace TransferAgentService.Tunnel
 
         private void PostStatusUpdate(ConnectionStatus newStatus)
         {
-            if (newStatus.Status != lastStatus.Status)
+            lock (SyncLock)
             {
-                PublishUpdate(newStatus);
+                if (newStatus.Status != lastStatus.Status)
+                {
+                    PublishUpdate(newStatus);
+                }
+                lastStatus = newStatus;
             }
-            lastStatus = newStatus;
         }
 
         private void OnTunnelConnectionUpdated(ConnectionStatus connectionStatus)

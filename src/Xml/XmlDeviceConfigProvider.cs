@@ -26,9 +26,9 @@ namespace TransferAgentService.Xml
                     config = (DeviceConfigXml)serializer.Deserialize(reader);
                 }
             }
-            catch (XmlException e)
+            catch (InvalidOperationException e) when (e.InnerException is XmlException)
             {
-                throw new DeviceConfigException("Failed to parse device's config: " + e.Message);
+                throw new DeviceConfigException("Failed to parse device's config: " + e.InnerException.Message);
             }
             catch (Exception e)
             {

@@ -94,9 +94,21 @@ namespace System.Management
         }
 
         /// <summary>Reads the device file anew on every call.</summary>
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
-            return DeviceFile.Read().Where(o => o.ClassName.Equals(query.ClassName, StringComparison.OrdinalIgnoreCase)).ToList();
+            return new ManagementObjectCollection(DeviceFile.Read().Where(o => o.ClassName.Equals(query.ClassName, StringComparison.OrdinalIgnoreCase)));
+        }
+    }
+
+    /// <summary>A searcher's result; it holds no native enumerator here, so Dispose has nothing to release.</summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        internal ManagementObjectCollection(IEnumerable<ManagementObject> objects) : base(objects)
+        {
+        }
+
+        public void Dispose()
+        {
         }
     }
 

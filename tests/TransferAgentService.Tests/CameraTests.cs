@@ -29,10 +29,10 @@ namespace TransferAgentService.Tests
         {
             var devices = new DeviceFile();
             using (var camera = new CameraStandIn())
-            using (var service = Service(devices, "127.0.0.1:" + camera.HttpsPort))
+            using (var service = Service(devices, "127.0.0.1:" + camera.HttpsPort, "--LocalIP=127.0.0.1"))
             {
                 ConnectCamera(devices);
-                Assert.Contains("\tIPAddress=::1\tIPSubnet=255.255.255.0\tDHCPEnabled=False", Configuration(devices));
+                Assert.Contains("\tIPAddress=127.0.0.1\tIPSubnet=255.255.255.0\tDHCPEnabled=False", Configuration(devices));
                 service.WaitFor("Detected configuration change for: Remote NDIS based Internet Sharing Device");
 
                 var answer = Net.ThroughTunnel("GET /Dock/SystemConfig.xml HTTP/1.1\r\nHost: backend\r\nConnection: close\r\n\r\n");

@@ -2,15 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using TransferAgentService.DeviceStatus;
 using TransferAgentService.TransferManagement;
 using TransferAgentService.TransferManagement.V1;
+using TransferAgentService.Tunnel;
 using TransferAgentService.Xml;
 using Xunit;
 
@@ -21,7 +25,7 @@ namespace TransferAgentService.Tests
         [Theory]
         [InlineData("<BackendServerDomainName></BackendServerDomainName><BackendServerPort>443</BackendServerPort><DnsServer1>127.0.0.1</DnsServer1>", "Primary Domain Name is not configured!")]
         [InlineData("<BackendServerDomainName>backend</BackendServerDomainName><BackendServerPort>443</BackendServerPort><DnsServer1></DnsServer1>", "DNS Server is not configured!")]
-        [InlineData("<BackendServerDomainName>backend", "Failed while processing device's config")]
+        [InlineData("<BackendServerDomainName>backend", "Failed to parse device's config")]
         public void IncompleteOrMalformedCameraConfigurationIsADeviceConfigException(string network, string message)
         {
             var xml = "<SystemConfig><NetworkConfiguration>" + network + "</NetworkConfiguration></SystemConfig>";
@@ -83,6 +87,7 @@ namespace TransferAgentService.Tests
             var selfSigned = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selfsigned.pfx"), "");
 
             Assert.True(check(null, camera, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(check(null, camera, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
             Assert.False(check(null, selfSigned, null, SslPolicyErrors.RemoteCertificateChainErrors));
             Assert.True(check(null, selfSigned, null, SslPolicyErrors.None));
         }
@@ -133,6 +138,42 @@ namespace TransferAgentService.Tests
 
             manager.RemoveDevice("A");
             Assert.Equal("disconnected", state);
+        }
+
+        /// <summary>A listener whose first accept fails with an aborted connection and whose second finds it no longer listening.</summary>
+        class FailingListener : TcpServerFactory, ITcpServer
+        {
+            public int Accepts;
+            public EndPoint LocalEndpoint => new IPEndPoint(IPAddress.Loopback, 43443);
+            public override ITcpServer GetTcpServer(string localIp, ushort localPort) => this;
+            public void Start() { }
+            public void Stop() { }
+
+            public async Task<ITcpClient> AcceptTcpClientAsync()
+            {
+                await Task.Yield();
+                switch (Interlocked.Increment(ref Accepts))
+                {
+                    case 1: throw new SocketException((int)SocketError.ConnectionAborted);
+                    case 2: throw new InvalidOperationException("Not listening");
+                    default: await Task.Delay(Timeout.Infinite); return null;
+                }
+            }
+        }
+
+        [Fact]
+        public void TunnelPostsAcceptErrorsAndStopsAcceptingOnlyWhenItsListenerIsGone()
+        {
+            var listener = new FailingListener();
+            var tunnel = new TcpTunnel("127.0.0.1", 43443, "127.0.0.1", 1, NullLogger.Instance, null, listener);
+            var statuses = new List<string>();
+            tunnel.RegisterForUpdates(s => { lock (statuses) statuses.Add(s.Status.ToString()); });
+            tunnel.Start();
+
+            Wait.Until(() => listener.Accepts == 2, 5, "a second accept");
+            Thread.Sleep(500);
+            Assert.Equal(2, listener.Accepts);
+            lock (statuses) Assert.Equal(new[] { "Error" }, statuses);
         }
     }
 }

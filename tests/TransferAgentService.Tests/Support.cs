@@ -232,9 +232,9 @@ namespace TransferAgentService.Tests
         /// <summary>Sends an HTTP request through the tunnel's local end and returns the answer.</summary>
         public static string ThroughTunnel(string request)
         {
-            using (var client = new System.Net.Sockets.TcpClient(AddressFamily.InterNetworkV6))
+            using (var client = new System.Net.Sockets.TcpClient(AddressFamily.InterNetwork))
             {
-                client.Connect(IPAddress.IPv6Loopback, 43443);
+                client.Connect(IPAddress.Loopback, 43443);
                 var stream = client.GetStream();
                 var bytes = System.Text.Encoding.ASCII.GetBytes(request);
                 stream.Write(bytes, 0, bytes.Length);

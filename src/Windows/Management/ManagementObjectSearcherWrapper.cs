@@ -24,7 +24,7 @@ namespace TransferAgentService.Windows.Management {
         /// cached snapshot.
         /// </summary>
         public List<IManagementObject> Get() {
-            var foundObjects = this.Searcher.Get();
+            using var foundObjects = this.Searcher.Get();
 
             var wrappedObjects = new List<IManagementObject>();
 

@@ -77,7 +77,7 @@ namespace TransferAgentService.Windows.Network {
                     var valueIsList = value.GetType().IsArray;
                     if (valueIsList) {
                         foreach (var element in (System.Collections.IEnumerable)value) {
-                            logger.LogDebug($"{value}: {element}");
+                            logger.LogDebug($"{item}: {element}");
                         }
                     }
                     else {
