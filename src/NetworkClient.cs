@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 
@@ -57,9 +56,12 @@ namespace TransferAgentService
 			{
 				if (e.InnerException != null)
 				{
-					ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+					throw e.InnerException;
 				}
-				throw;
+				else
+				{
+					throw;
+				}
 			}
 		}
 	}

@@ -32,7 +32,7 @@ namespace TransferAgentService
             catch (System.Security.Cryptography.CryptographicException e)
             {
                 logger.LogError("Failed to load certificate: " + e.Message);
-                logger.LogDebug(e, "Exception details: ");
+                logger.LogDebug($"Exception details: ", e);
             }
         }
         /// <summary>

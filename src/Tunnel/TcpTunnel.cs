@@ -81,13 +81,12 @@ namespace TransferAgentService.Tunnel
                             ITcpTunnelEndpoint tunnel = outboundTcpClientFactory.CreateTcpTunnel(inboundClient, remoteAddress, remotePort);
                             
                             tunnel.RegisterForUpdates(OnTunnelConnectionUpdated);
-                            tunnel.RegisterForUpdates(status => { if (status.Status == ConnectionStatusValue.Closed) lock (SyncLock) inboundClients.Remove(inboundClient); });
+                            tunnel.Start();
 
                             lock (SyncLock)
                             {
                                 inboundClients.Add(inboundClient);
                             }
-                            tunnel.Start();
                         }
                         catch (SocketException e)
                         {
@@ -128,14 +127,11 @@ namespace TransferAgentService.Tunnel
 
         private void PostStatusUpdate(ConnectionStatus newStatus)
         {
-            lock (SyncLock)
+            if (newStatus.Status != lastStatus.Status)
             {
-                if (newStatus.Status != lastStatus.Status)
-                {
-                    PublishUpdate(newStatus);
-                }
-                lastStatus = newStatus;
+                PublishUpdate(newStatus);
             }
+            lastStatus = newStatus;
         }
 
         private void OnTunnelConnectionUpdated(ConnectionStatus connectionStatus)
