@@ -28,10 +28,10 @@ namespace TransferAgentService
             assembly.GetManifestResourceNames().Where(
                 str => str.EndsWith(ending)
                 ).ToList().ForEach(
-            certFilesName =>
+            resourceName =>
             {
-                logger.LogDebug("Loading resource: " + certFilesName);
-                using (Stream stream = assembly.GetManifestResourceStream(certFilesName))
+                logger.LogDebug("Loading resource: " + resourceName);
+                using (Stream stream = assembly.GetManifestResourceStream(resourceName))
                 {
                     try
                     {
@@ -43,7 +43,7 @@ namespace TransferAgentService
                     }
                     catch
                     {
-                        logger.LogWarning("Failed to load resource: " + certFilesName);
+                        logger.LogWarning("Failed to load resource: " + resourceName);
                     }
                 }
             });

@@ -13,15 +13,15 @@ namespace TransferAgentService
         X509Certificate2Collection loadedCertificates = new X509Certificate2Collection();
         public TrustedRootCertProvider(ILogger<TrustedRootCertProvider> logger, IResourceLoader resourceLoader)
         {
-            var certFilesNames = resourceLoader.LoadResourcesEndingWith(".pem");
-            logger.LogInformation($"Found certificates: {certFilesNames.Length}");
+            var pemTexts = resourceLoader.LoadResourcesEndingWith(".pem");
+            logger.LogInformation($"Found certificates: {pemTexts.Length}");
             // A CryptographicException ends the loop, so certificates after the failing one are
             // not loaded while earlier ones stay.
             try
             {
-                foreach (var certFilesName in certFilesNames)
+                foreach (var pemText in pemTexts)
                 {
-                    var certificate = new X509Certificate2(GetBytesFromPEM(certFilesName, "CERTIFICATE"));
+                    var certificate = new X509Certificate2(GetBytesFromPEM(pemText, "CERTIFICATE"));
                     if (!certificate.Thumbprint.Length.Equals(0))
                     {
                         this.loadedCertificates.Add(certificate);

@@ -126,10 +126,10 @@ namespace TransferAgentService
             var devices = PnpDevicesSearcher.Get();
             foreach (var pnp in devices)
             {
-                var reader = new PnpDeviceWrapper(pnp);
-                if (reader.IsSupported() && reader.GetDeviceType() == DeviceType.Rndis)
+                var device = new PnpDeviceWrapper(pnp);
+                if (device.IsSupported() && device.GetDeviceType() == DeviceType.Rndis)
                 {
-                    HandleRndisConnection(reader.DeviceID);
+                    HandleRndisConnection(device.DeviceID);
                 }
             }
         }

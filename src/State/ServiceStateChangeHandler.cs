@@ -24,14 +24,14 @@ namespace TransferAgentService.State {
             this.requestedStateHandler = requestedStateHandler;
             this.asyncDelayer = asyncDelayer;
             this.powerModeHandler.RegisterForUpdates(OnPowerModeChangedAsync);
-            this.requestedStateHandler.RegisterForUpdates(OnRequesteServiceStateChanged);
+            this.requestedStateHandler.RegisterForUpdates(OnRequestedServiceStateChanged);
         }
 
         /// <summary>
         /// Publishes only on an actual change, so repeated identical requests produce no duplicate
         /// updates.
         /// </summary>
-        void OnRequesteServiceStateChanged(RequestedServiceState newState) {
+        void OnRequestedServiceStateChanged(RequestedServiceState newState) {
             if (requestedServiceState != newState.Value) {
                 requestedServiceState = newState.Value;
                 PublishUpdate(newState);

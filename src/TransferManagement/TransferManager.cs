@@ -284,8 +284,8 @@ namespace TransferAgentService.TransferManagement
 
                 try
                 {
-                    IDockProtocolEndpointConfig phoneConfig = await DockProtocol.SendSayHello();
-                    Logger.LogInformation($"SayHello response result: {phoneConfig}");
+                    IDockProtocolEndpointConfig endpointConfig = await DockProtocol.SendSayHello();
+                    Logger.LogInformation($"SayHello response result: {endpointConfig}");
                     IDeviceConfig deviceConfig = await DockProtocol.GetCameraConfig();
 
                     var tunnel = new TcpTunnel(IpConfigs[0].Ip, 43443, deviceConfig.RemoteFqdn, deviceConfig.RemotePort, Logger);

@@ -90,7 +90,7 @@ namespace TransferAgentService.Windows.Network {
         /// Return value 97 gets exactly one retry after a blocking 10 second wait; every other
         /// nonzero value fails at once.
         /// </summary>
-        private bool EnableStaticIp(IManagementBaseObject enableStaticParams, bool isRestry=false) {
+        private bool EnableStaticIp(IManagementBaseObject enableStaticParams, bool isRetry=false) {
             var enableStaticResult = (uint?)EnableStatic(enableStaticParams);
 
             var success = false;
@@ -106,7 +106,7 @@ namespace TransferAgentService.Windows.Network {
                 Logger.LogWarning($"\"EnableStatic\" fail reason: IP address already in use?");
             }
 
-            if (enableStaticResult == 97 && !isRestry) {
+            if (enableStaticResult == 97 && !isRetry) {
                 Logger.LogInformation($"Re-trying network configuration...");
                 Task.WaitAll(Task.Delay(10000));
                 return EnableStaticIp(enableStaticParams, true);
