@@ -12,7 +12,7 @@ namespace TransferAgentService
         /// </summary>
         public ClientVersionProvider()
         {
-            _versionName = FileVersionInfo.GetVersionInfo((Assembly.GetEntryAssembly()).Location).ProductVersion;
+            _versionName = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
         }
         public string GetVersionName()
         {

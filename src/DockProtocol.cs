@@ -23,7 +23,7 @@ namespace TransferAgentService
         private readonly IResponseToObjectMapper responseMapper;
         private string baseApiUri => baseUri + "api/";
 
-        public DockProtocol(INetworkClient networkClient, TransferAgentService.TransferManagement.ITransferDeviceConfig transferDeviceConfig, IResponseToObjectMapper responseMapper,
+        public DockProtocol(INetworkClient networkClient, ITransferDeviceConfig transferDeviceConfig, IResponseToObjectMapper responseMapper,
             IClientVersionProvider versionProvider, IExtraConfigProvider extraConfigProvider, string apiVersion = "1.0" )
         {
             this.networkClient = networkClient;

@@ -20,7 +20,7 @@ namespace TransferAgentService
 
       bool debugEnabled = GetLogDebugFlag(configuration);
 
-      LoggerConfiguration? config = new LoggerConfiguration()
+      LoggerConfiguration config = new LoggerConfiguration()
         .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
         .Enrich.FromLogContext()
         .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")

@@ -23,7 +23,7 @@ namespace TransferAgentService
         /// Returns the instance ID of the parent of deviceId using Configuration Manager calls. It
         /// returns null as soon as any call returns nonzero.
         /// </summary>
-        public static string? GetParentDeviceId(string deviceId)
+        public static string GetParentDeviceId(string deviceId)
         {
             //parent
             var deviceNodeDevInst = 0;

@@ -131,7 +131,7 @@ namespace TransferAgentService
                     // One shared HttpClient with a 10-second timeout; its handler is resolved
                     // through the transient HttpClientHandler registration, which maps to
                     // CustomSSLValidationHttpClientHandler.
-                    services.AddSingleton(svc => new System.Net.Http.HttpClient(svc.GetRequiredService<System.Net.Http.HttpClientHandler>())
+                    services.AddSingleton(svc => new HttpClient(svc.GetRequiredService<HttpClientHandler>())
                     {
                         Timeout = TimeSpan.FromSeconds(10)
                     });

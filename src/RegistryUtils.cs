@@ -7,7 +7,7 @@ namespace TransferAgentService
 {
     class RegistryUtils
     {
-        private readonly Microsoft.Extensions.Logging.ILogger<Worker> _logger;
+        private readonly ILogger<Worker> _logger;
 
         public RegistryUtils(ILogger<Worker> logger)
         {

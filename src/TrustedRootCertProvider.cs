@@ -25,7 +25,7 @@ namespace TransferAgentService
                     if (!certificate.Thumbprint.Length.Equals(0))
                     {
                         this.loadedCertificates.Add(certificate);
-                        logger.LogDebug($"{"Adding cert with thumbprint: " + certificate.Thumbprint}");
+                        logger.LogDebug($"Adding cert with thumbprint: {certificate.Thumbprint}");
                     }
                 }
             }

@@ -102,7 +102,7 @@ namespace TransferAgentService
                 return null;
             }
 
-            var list = deviceId?.Split('\\');
+            var list = deviceId.Split('\\');
             return list[list.Length - 1];
         }
 

@@ -54,7 +54,7 @@ namespace TransferAgentService
             {
                 InitiateStop();
                 // After a stop the display is cleared to an empty name and DeviceState.None.
-                StatusReporter.UpdateStatus(new TransferAgentService.DeviceStatus.ConnectedDeviceStatus()
+                StatusReporter.UpdateStatus(new ConnectedDeviceStatus()
                 {
                     Name = "",
                     State = DeviceState.None
@@ -85,7 +85,7 @@ namespace TransferAgentService
             // clears the display.
             if (state is TransferManagerStateConnected connected)
             {
-                StatusReporter.UpdateStatus(new TransferAgentService.DeviceStatus.ConnectedDeviceStatus()
+                StatusReporter.UpdateStatus(new ConnectedDeviceStatus()
                 {
                     Name = connected.SerialNumber,
                     State = connected.State
@@ -93,7 +93,7 @@ namespace TransferAgentService
             }
             else
             {
-                StatusReporter.UpdateStatus(new TransferAgentService.DeviceStatus.ConnectedDeviceStatus()
+                StatusReporter.UpdateStatus(new ConnectedDeviceStatus()
                 {
                     Name = "",
                     State = DeviceState.None

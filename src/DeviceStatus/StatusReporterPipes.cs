@@ -48,7 +48,7 @@ namespace TransferAgentService.DeviceStatus {
                     while (pipeServer.IsConnected) {
                         // LastStatus is read without locking; the reference swap in UpdateStatus
                         // means each write sees a whole status object.
-                        writer.WriteLine(JsonSerializer.Serialize(LastStatus, (JsonSerializerOptions)null));
+                        writer.WriteLine(JsonSerializer.Serialize(LastStatus));
                         Thread.Sleep(500);
                     }
 

@@ -25,7 +25,7 @@ namespace TransferAgentService.TransferManagement
         public DeviceState State;
         public string SerialNumber;
 
-        public TransferManagerStateConnected(string serialNumber, DeviceState state) : base()
+        public TransferManagerStateConnected(string serialNumber, DeviceState state)
         {
             SerialNumber = serialNumber;
             State = state;
@@ -146,7 +146,6 @@ namespace TransferAgentService.TransferManagement
             else
             {
                 int removedAmount =
-                    0 +
                     WaitingDevices.RemoveAll(x => x.Info.DeviceID.Equals(deviceId)) +
                     FailedDevices.RemoveAll(x => x.Info.DeviceID.Equals(deviceId));
                 if (removedAmount > 0)
@@ -331,7 +330,6 @@ namespace TransferAgentService.TransferManagement
             tunnels.ForEach((t) =>
             {
                 t.Stop();
-                t = null;
             });
             tunnels.Clear();
             Logger.LogInformation("Tunnels cleanup done");

@@ -46,7 +46,7 @@ namespace TransferAgentService.Tunnel
 
             lock (SyncLock)
             {
-                inboundClients.ForEach(c => { c.Close(); c = null; });
+                inboundClients.ForEach(c => c.Close());
             }      
             _logger.LogDebug($"All clients stopped {server.LocalEndpoint}");
         }

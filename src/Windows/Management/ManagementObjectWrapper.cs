@@ -11,7 +11,7 @@ namespace TransferAgentService.Windows.Management {
         public ManagementBaseObject Object => Mo;
 
         public IManagementBaseObject GetMethodParameters(string methodName) {
-            return new ManagementBaseObjectWrapper(Mo.GetMethodParameters(methodName)); ;
+            return new ManagementBaseObjectWrapper(Mo.GetMethodParameters(methodName));
         }
 
         public object GetPropertyValue(string propertyName) {

@@ -30,7 +30,7 @@ namespace TransferAgentService.Windows.Network {
             var associatedNetworkAdapterObject = GetCameraNetworkInterface(cameraInfo.DeviceID);
 
             // A missing adapter leaves guid null, which sends the flow to the not-found branch.
-            var guid = (string)associatedNetworkAdapterObject?.GetPropertyValueAsString("GUID"); 
+            var guid = associatedNetworkAdapterObject?.GetPropertyValueAsString("GUID"); 
 
             if (guid is string deviceGuid) {
                 // find with same deviceId as the camera device

@@ -93,7 +93,6 @@ namespace TransferAgentService.Windows.Network {
         private bool EnableStaticIp(IManagementBaseObject enableStaticParams, bool isRetry=false) {
             var enableStaticResult = (uint?)EnableStatic(enableStaticParams);
 
-            var success = false;
             if (enableStaticResult == 0) {
                 Logger.LogInformation($"Network interface successfully configured");
                 return true;
@@ -112,7 +111,7 @@ namespace TransferAgentService.Windows.Network {
                 return EnableStaticIp(enableStaticParams, true);
             }
 
-            return success;
+            return false;
         }
 
         private object EnableStatic(IManagementBaseObject enableStaticParams) {
