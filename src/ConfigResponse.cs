@@ -29,7 +29,7 @@ namespace TransferAgentService
         [JsonPropertyName("version")]
         public string clientVersion { get => _clientVersion; set => _clientVersion = value; }
 
-        private string _apiVersion = "1.0";
+        private string _apiVersion = IDockProtocol.ApiVersion;
 		[JsonPropertyName("api_version")]
         public string apiVersion { get => _apiVersion; set => _apiVersion = value; }
 

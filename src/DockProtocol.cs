@@ -24,7 +24,7 @@ namespace TransferAgentService
         private string baseApiUri => baseUri + "api/";
 
         public DockProtocol(INetworkClient networkClient, ITransferDeviceConfig transferDeviceConfig, IResponseToObjectMapper responseMapper,
-            IClientVersionProvider versionProvider, IExtraConfigProvider extraConfigProvider, string apiVersion = "1.0" )
+            IClientVersionProvider versionProvider, IExtraConfigProvider extraConfigProvider, string apiVersion = IDockProtocol.ApiVersion )
         {
             this.networkClient = networkClient;
             this.responseMapper = responseMapper;
